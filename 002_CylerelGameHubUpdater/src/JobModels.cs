@@ -5,16 +5,16 @@ namespace Cylerel.GameHub.Updater;
 internal sealed class GameHubReleaseMetadata
 {
     public int SchemaVersion { get; set; } = 1;
-    public string ChannelId { get; set; } = GameHubFormalUpdateIdentity.ChannelId;
+    public string ChannelId { get; set; } = UpdateConstants.ChannelId;
     public string Version { get; set; } = "";
     public long Generation { get; set; }
-    public string EntryPoint { get; set; } = GameHubFormalUpdateIdentity.EntryPoint;
+    public string EntryPoint { get; set; } = UpdateConstants.EntryPoint;
 }
 
 internal sealed class GameHubUpdateApplyPlan
 {
     public int SchemaVersion { get; set; } = 1;
-    public string ChannelId { get; set; } = GameHubFormalUpdateIdentity.ChannelId;
+    public string ChannelId { get; set; } = UpdateConstants.ChannelId;
     public long Generation { get; set; }
     public string Version { get; set; } = "";
     public int MainProcessId { get; set; }
@@ -37,28 +37,13 @@ internal sealed class GameHubUpdatePlanFile
 internal sealed class GameHubUpdateReceipt
 {
     public int SchemaVersion { get; set; } = 1;
-    public string ChannelId { get; set; } = GameHubFormalUpdateIdentity.ChannelId;
+    public string ChannelId { get; set; } = UpdateConstants.ChannelId;
     public long Generation { get; set; }
     public string Version { get; set; } = "";
     public string Status { get; set; } = "";
     public string Message { get; set; } = "";
     public string RollbackPath { get; set; } = "";
     public DateTimeOffset CompletedUtc { get; set; }
-}
-
-internal sealed class UpdateJournal
-{
-    public int SchemaVersion { get; set; } = 1;
-    public string State { get; set; } = "";
-    public List<UpdateJournalFile> Files { get; set; } = [];
-}
-
-internal sealed class UpdateJournalFile
-{
-    public string RelativePath { get; set; } = "";
-    public bool HadOriginal { get; set; }
-    public bool SkippedUnchanged { get; set; } = true;
-    public bool Replaced { get; set; }
 }
 
 [JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, WriteIndented = true)]

@@ -29,7 +29,7 @@ internal sealed class NativeScopedLaunchBridge : IScopedLaunchBridge
     public async Task<ScopedLaunchOutcome> CommitAsync(Cylerel.UniversalLauncher.Services.ScopedGameTicket ticket, Action beforeCommit, CancellationToken ct)
     {
         _owned = await session.CommitAsync(ticket.NumericAccount, ticket.Ticket, ticket.GetLocalBridgeExpiry(), () => DateTimeOffset.UtcNow, ct, beforeCommit);
-        return session.CommitAcknowledged ? ScopedLaunchOutcome.Submitted : ScopedLaunchOutcome.Unknown;
+        return session.CommitAcknowledged ? ScopedLaunchOutcome.StartedConfirmed : ScopedLaunchOutcome.SubmittedUnconfirmed;
     }
     public async Task ObserveAsync(CancellationToken ct)
     {

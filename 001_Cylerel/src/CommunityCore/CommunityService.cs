@@ -1,3 +1,6 @@
+using Cylerel.UniversalLauncher.Models;
+using Cylerel.UniversalLauncher.Services;
+
 namespace Cylerel.CommunityCore;
 
 public sealed record CommunityPatchProfileResult(
@@ -9,3 +12,8 @@ public sealed record CommunityPatchProfileResult(
 
 public sealed record CommunityPatchMirror(
     string Host, int Port, string Address, string PathPrefix = "");
+
+public sealed class CommunityPatchProfileService(HttpClient client)
+{
+    public Task<CommunityPatchProfileResult> TryApplyAsync(ServerProfile profile, CommunityLaunchSelection selection, CommunityPatchProfileGenerationStore store, Action<string>? status, CancellationToken token) { throw new NotImplementedException(); /* SKELETON */ }
+}

@@ -23,7 +23,7 @@ internal static class MultiInstanceCoordinator
         using var http = new HttpClient(CommunityTransport.CreateHandler(false)) { Timeout = TimeSpan.FromMinutes(30) };
         var directory = new DynamicCatalogService(http);
         var admission = new ZoneAdmissionStatusService(http);
-        _ = await Coordinator.AwaitOnlineAsync(
+        await Coordinator.AwaitOnlineAsync(
             ct => directory.LoadAsync("cylerel-universal-prinolor", ct),
             (state, ct) => admission.IsCurrentClientAllowedAsync(profile, state.Status, ct),
             status,
@@ -46,7 +46,7 @@ internal static class MultiInstanceCoordinator
         var integrity = await ClientManifestService.CheckAsync(manifest, root, token: token).ConfigureAwait(false);
         if (!integrity.IsCurrent)
         {
-            lease.RequireWrite(); lease.EnsureProcesses(profile.Launch.CommunityInstanceSlots, kill: true);
+            lease.RequireWrite(); lease.EnsureProcesses(profile.Launch.CommunityInstanceSlots, closeExisting: true);
             status?.Invoke("正在更新多开客户端；完成后自动启动");
             integrity = await manifests.UpdateAsync(profile, manifest, integrity, root, token: token).ConfigureAwait(false);
             if (!integrity.IsCurrent) { throw new InvalidDataException("更新后的多开客户端校验不一致。"); }

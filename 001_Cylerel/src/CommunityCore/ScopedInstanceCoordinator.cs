@@ -200,7 +200,7 @@ public sealed class ScopedInstanceCoordinator {
                     immutable.ThrowIfViolated();
                     immutable.Dispose();
                 }, ct);
-                if (outcome == ScopedLaunchOutcome.Started) {
+                if (outcome == ScopedLaunchOutcome.StartedConfirmed) {
                     onStarted?.Invoke();
                     status?.Invoke($"已启动第 {slot.Id} 个游戏，正在连接");
                 } else {

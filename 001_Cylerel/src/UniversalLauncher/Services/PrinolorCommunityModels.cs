@@ -19,7 +19,11 @@ namespace Cylerel.UniversalLauncher.Services
         string PingText,
         bool Enabled,
         int ZoneId,
-        bool AccessGranted);
+        bool AccessGranted)
+    {
+        public string? Reachability { get; init; }
+        public bool HasFreshData { get; init; }
+    }
 
     public sealed class PrinolorStartupFailureMonitor
     {

@@ -1,0 +1,6 @@
+namespace Cylerel.UniversalLauncher.Services;
+
+public static class PrinolorClientRootPolicy
+{
+    public static IReadOnlyList<string> RequiredDpkFiles { get; } = [];
+}
