@@ -54,6 +54,6 @@ internal sealed class ClientLaunchGateLease : IDisposable
     private static bool IsSharingViolation(IOException exception)
     {
         var error = exception.HResult & 0xffff;
-        return error is 32 or 33;
+        return error is 32 or 33 or 11;
     }
 }
