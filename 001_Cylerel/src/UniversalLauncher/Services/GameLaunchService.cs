@@ -11,13 +11,13 @@ public sealed class GameLaunchService
     public void PrepareRepairPrerequisites(ServerProfile profile, string root)
     {
         CommunityRuntimeLease.CheckPath(root);
-        var game = Resolve(root, "game");
+        var game = ClientManifestService.Resolve(root, "game");
         Directory.CreateDirectory(game);
     }
 
     public void EnsureTargetNotRunning(ServerProfile profile, string root, string mode)
     {
-        var executable = Resolve(root, Target(profile, mode).Executable);
+        var executable = ClientManifestService.Resolve(root, Target(profile, mode).Executable);
         foreach (var process in Process.GetProcesses())
         {
             using (process)
@@ -35,7 +35,7 @@ public sealed class GameLaunchService
     {
         var config = profile.UpdateConfig;
         if (!config.Enabled) { return; }
-        var path = Resolve(root, config.RelativePath);
+        var path = ClientManifestService.Resolve(root, config.RelativePath);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var document = new XDocument(new XElement("UpdateConfig",
             new XElement("Host", config.Host),
@@ -54,14 +54,14 @@ public sealed class GameLaunchService
     {
         var errors = new List<string>();
         var target = Target(profile, mode);
-        if (!File.Exists(Resolve(root, target.Executable))) { errors.Add("缺少游戏程序：" + target.Executable); }
+        if (!File.Exists(ClientManifestService.Resolve(root, target.Executable))) { errors.Add("缺少游戏程序：" + target.Executable); }
         foreach (var file in profile.RequiredFiles.Concat(target.RequiredFiles))
         {
-            if (!File.Exists(Resolve(root, file))) { errors.Add("缺少客户端文件：" + file); }
+            if (!File.Exists(ClientManifestService.Resolve(root, file))) { errors.Add("缺少客户端文件：" + file); }
         }
         foreach (var (file, hash) in target.RequiredFileSha256)
         {
-            var path = Resolve(root, file);
+            var path = ClientManifestService.Resolve(root, file);
             if (!File.Exists(path)) { errors.Add("缺少客户端文件：" + file); continue; }
             using var stream = File.OpenRead(path);
             if (!string.Equals(Convert.ToHexString(SHA256.HashData(stream)), hash, StringComparison.OrdinalIgnoreCase))
@@ -72,7 +72,7 @@ public sealed class GameLaunchService
 
     public async Task<PreparedPrinolorLaunch> PreparePrinolorLaunchAsync(ServerProfile profile, string root, string mode, ClientManifestService manifests, long generation, CancellationToken token)
     {
-        var targetDirectory = Path.GetDirectoryName(Resolve(root, Target(profile, mode).Executable))!;
+        var targetDirectory = Path.GetDirectoryName(ClientManifestService.Resolve(root, Target(profile, mode).Executable))!;
         var manifest = await manifests.FetchAsync(profile, token).ConfigureAwait(false);
         if (manifest.Generation != generation)
         { throw new InvalidDataException("客户端清单在校验后发生变化，请重新启动游戏。"); }
@@ -99,13 +99,6 @@ public sealed class GameLaunchService
 
     private static LaunchTarget Target(ServerProfile profile, string mode) =>
         mode == "Legacy" ? profile.Launch.Legacy : profile.Launch.Windows11;
-
-    private static string Resolve(string root, string relativePath)
-    {
-        var path = ConfigService.ResolveInsideGameRoot(root, relativePath.Replace('\\', '/'));
-        CommunityRuntimeLease.CheckPath(path);
-        return path;
-    }
 }
 
 public sealed class PreparedPrinolorLaunch : IDisposable
