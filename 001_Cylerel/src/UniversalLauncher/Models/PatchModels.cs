@@ -129,7 +129,9 @@ public sealed record PatchMirrorEndpoint(
 
     public Uri ResolveDownloadUri(string downloadPath)
     {
+        // Unix 上以单个 / 开头的路径会被 Uri 当作绝对文件地址，这类站内路径不在拒绝之列。
         if (string.IsNullOrWhiteSpace(downloadPath) ||
+            (!downloadPath.StartsWith('/') || downloadPath.StartsWith("//")) &&
             Uri.TryCreate(downloadPath, UriKind.Absolute, out _) ||
             downloadPath.Contains('?') ||
             downloadPath.Contains('#'))
