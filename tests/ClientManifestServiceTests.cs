@@ -1,8 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using Cylerel.Stubs.CommunityServer;
 using Cylerel.UniversalLauncher.Models;
 using Cylerel.UniversalLauncher.Services;
 
@@ -200,5 +202,29 @@ public sealed class ClientManifestServiceTests : IDisposable
             Assert.Equal(body, File.ReadAllBytes(staging));
             Assert.Equal(honour, server.RangeRequests > 1);
         }
+    }
+
+    [Fact]
+    public async Task MirrorsFetchAndRepairThroughTheSecondWhenTheFirstRefusesConnections()
+    {
+        var core = "core-v2"u8.ToArray();
+        Put("server/release/game/core.bin", core);
+        File.WriteAllText(Full("server/data.json"), """{"manifest":{"productId":"demo","generation":2}}""");
+        using var server = StubServer.Start(Full("server/release"), Full("server/data.json"), 0, 0, Full("server/stub.pem"));
+        var trusted = X509Certificate2.CreateFromPem(File.ReadAllText(Full("server/stub.pem")));
+        using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate!.Thumbprint == trusted.Thumbprint });
+        var refused = new TcpListener(IPAddress.Loopback, 0);
+        refused.Start();
+        var closedPort = ((IPEndPoint)refused.LocalEndpoint).Port;
+        refused.Stop();
+        var service = new ClientManifestService(http) { Mirrors = [new("127.0.0.1", closedPort, ""), new("127.0.0.1", server.HttpsUri!.Port, "")] };
+        var profile = new ServerProfile { ClientManifest = new() { ProductId = "demo", ManifestPath = "/release/manifest.json" } };
+
+        var manifest = await service.FetchAsync(profile, default);
+        var client = Full("client");
+        var report = await ClientManifestService.CheckAsync(manifest, client);
+        Assert.False(report.IsCurrent);
+        Assert.True((await service.UpdateAsync(profile, manifest, report, client)).IsCurrent);
+        Assert.Equal(core, File.ReadAllBytes(Path.Combine(client, "game/core.bin")));
     }
 }

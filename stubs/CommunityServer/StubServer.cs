@@ -1,6 +1,8 @@
-// Stand-in for the community service, the patch/manifest file server and the account service (one HTTP server on 127.0.0.1).
+// Stand-in for the community service, the patch/manifest file server and the account service (one server on 127.0.0.1: http, and https when given a second port).
 using System.Globalization;
+using System.Net;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Cylerel.UniversalLauncher.Models;
 using Cylerel.UniversalLauncher.Services;
 
@@ -13,31 +15,49 @@ public sealed class StubServer : IDisposable
     private readonly string _dataPath;
 
     public Uri BaseUri { get; }
+    /// <summary>The https address when the server was started with an https port, else null.</summary>
+    public Uri? HttpsUri { get; }
 
-    private StubServer(string release, string dataPath, int port)
+    private StubServer(string release, string dataPath, int port, int? httpsPort, string? certificatePath)
     {
         _release = Path.GetFullPath(release).TrimEnd(Path.DirectorySeparatorChar);
         _dataPath = Path.GetFullPath(dataPath);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        var certificate = httpsPort is null ? null : SelfSignedCertificate(certificatePath!);
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            kestrel.Listen(IPAddress.Loopback, port);
+            if (certificate is not null)
+                kestrel.Listen(IPAddress.Loopback, httpsPort!.Value, listen => listen.UseHttps(certificate));
+        });
         _app = builder.Build();
         Map(_app);
         _app.StartAsync().GetAwaiter().GetResult();
-        BaseUri = new Uri(_app.Urls.First().TrimEnd('/') + "/");
+        Uri Bound(string scheme) => new(_app.Urls.First(url => url.StartsWith(scheme + "://", StringComparison.Ordinal)).TrimEnd('/') + "/");
+        BaseUri = Bound(Uri.UriSchemeHttp);
+        HttpsUri = certificate is null ? null : Bound(Uri.UriSchemeHttps);
     }
 
-    /// <summary>Starts the server on 127.0.0.1:<paramref name="port"/> (0 picks a free port).</summary>
-    public static StubServer Start(string release, string dataPath, int port) => new(release, dataPath, port);
+    /// <summary>Starts the server on 127.0.0.1:<paramref name="port"/> (0 picks a free port) and, when
+    /// <paramref name="httpsPort"/> is given, serves the same routes over https there with a self-signed
+    /// certificate for 127.0.0.1 that it writes as PEM to <paramref name="certificatePath"/>.</summary>
+    public static StubServer Start(string release, string dataPath, int port, int? httpsPort = null, string? certificatePath = null) =>
+        new(release, dataPath, port, httpsPort, certificatePath);
 
     public void Dispose() => _app.DisposeAsync().AsTask().GetAwaiter().GetResult();
 
     public static async Task Main(string[] args)
     {
-        string Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault()
-            ?? throw new ArgumentException("usage: --release <folder> --data <data.json> --port <port>");
-        using var server = Start(Option("--release"), Option("--data"), int.Parse(Option("--port"), CultureInfo.InvariantCulture));
+        string? Optional(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+        string Option(string name) => Optional(name)
+            ?? throw new ArgumentException("usage: --release <folder> --data <data.json> --port <port> [--https-port <port> --cert <pem>]");
+        int? httpsPort = Optional("--https-port") is { } secure ? int.Parse(secure, CultureInfo.InvariantCulture) : null;
+        using var server = Start(Option("--release"), Option("--data"), int.Parse(Option("--port"), CultureInfo.InvariantCulture),
+            httpsPort, httpsPort is null ? null : Option("--cert"));
         Console.WriteLine(server.BaseUri);
+        if (server.HttpsUri is not null)
+            Console.WriteLine(server.HttpsUri);
         await server._app.WaitForShutdownAsync();
     }
 
@@ -69,6 +89,18 @@ public sealed class StubServer : IDisposable
     }
 
     private StubData Data() => StubData.Read(_dataPath);
+
+    private static X509Certificate2 SelfSignedCertificate(string pemPath)
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        request.CertificateExtensions.Add(names.Build());
+        var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30));
+        File.WriteAllText(pemPath, certificate.ExportCertificatePem());
+        return certificate;
+    }
 
     private string? ReleaseFile(string relative)
     {
