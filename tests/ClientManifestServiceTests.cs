@@ -25,6 +25,16 @@ public sealed class ClientManifestServiceTests : IDisposable
     private static ClientManifestManagedRoot Game(bool rejectUnlisted) =>
         new() { RelativePath = "game", RejectUnlisted = rejectUnlisted, EnforcedExtensions = [".dll"] };
 
+    /// <summary>A loopback port that nothing listens on once this returns.</summary>
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     private string Full(string relative) => Path.Combine(_root, relative);
 
     private void Put(string relative, byte[] content)
@@ -44,10 +54,7 @@ public sealed class ClientManifestServiceTests : IDisposable
 
         public FileServer()
         {
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            BaseUrl = $"http://127.0.0.1:{((IPEndPoint)free.LocalEndpoint).Port}";
-            free.Stop();
+            BaseUrl = $"http://127.0.0.1:{FreePort()}";
             _listener.Prefixes.Add(BaseUrl + "/");
             _listener.Start();
             _ = Task.Run(async () =>
@@ -213,11 +220,7 @@ public sealed class ClientManifestServiceTests : IDisposable
         using var server = StubServer.Start(Full("server/release"), Full("server/data.json"), 0, 0, Full("server/stub.pem"));
         var trusted = X509Certificate2.CreateFromPem(File.ReadAllText(Full("server/stub.pem")));
         using var http = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate!.Thumbprint == trusted.Thumbprint });
-        var refused = new TcpListener(IPAddress.Loopback, 0);
-        refused.Start();
-        var closedPort = ((IPEndPoint)refused.LocalEndpoint).Port;
-        refused.Stop();
-        var service = new ClientManifestService(http) { Mirrors = [new("127.0.0.1", closedPort, ""), new("127.0.0.1", server.HttpsUri!.Port, "")] };
+        var service = new ClientManifestService(http) { Mirrors = [new("127.0.0.1", FreePort(), ""), new("127.0.0.1", server.HttpsUri!.Port, "")] };
         var profile = new ServerProfile { ClientManifest = new() { ProductId = "demo", ManifestPath = "/release/manifest.json" } };
 
         var manifest = await service.FetchAsync(profile, default);

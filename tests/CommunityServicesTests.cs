@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using Cylerel.CommunityCore;
 using Cylerel.GameHub.Services;
@@ -27,11 +26,8 @@ public sealed class CommunityServicesTests : IDisposable
     private StubServer Serve(object data)
     {
         WriteData(data);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return _server = StubServer.Start(Directory.CreateDirectory(Path.Combine(_root, "release")).FullName, Path.Combine(_root, "data.json"), port);
+        return _server = StubServer.Start(Directory.CreateDirectory(Path.Combine(_root, "release")).FullName, Path.Combine(_root, "data.json"),
+            ClientManifestServiceTests.FreePort());
     }
 
     private static Func<CancellationToken, Task<IReadOnlyDictionary<string, DynamicServerState>>> Load(params (string Reachability, bool Fresh)[] sequence)
