@@ -9,8 +9,8 @@ namespace Cylerel.CommunityCore;
 
 public sealed class Coordinator
 {
-    private const string Product = "prinolor-2026";
-    private const string Channel = "cylerel-universal-prinolor";
+    internal const string Product = "prinolor-2026";
+    internal const string Channel = "cylerel-universal-prinolor";
     private const string Profile = "prinolor-1";
     public async Task RunAsync(string signedConfigPath, string gameRoot, Func<long,CancellationToken,Task<string>> issueGrant, Action<string>? status, Action? onStarted, CancellationToken cancellationToken)
     {

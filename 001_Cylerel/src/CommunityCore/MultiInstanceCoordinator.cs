@@ -24,14 +24,14 @@ internal static class MultiInstanceCoordinator
         var directory = new DynamicCatalogService(http);
         var admission = new ZoneAdmissionStatusService(http);
         await Coordinator.AwaitOnlineAsync(
-            ct => directory.LoadAsync("cylerel-universal-prinolor", ct),
+            ct => directory.LoadAsync(Coordinator.Channel, ct),
             (state, ct) => admission.IsCurrentClientAllowedAsync(profile, state.Status, ct),
             status,
             TimeSpan.FromSeconds(45),
             Task.Delay,
             token).ConfigureAwait(false);
         using var gate = await ClientLaunchGateLease.AcquireAsync(
-            Path.Combine(root, ".synotec-runtime", "launch"),
+            Path.Combine(root, ClientManifestService.RuntimeDirectory, "launch"),
             TimeSpan.FromSeconds(150), token).ConfigureAwait(false);
         using var lease = new CommunityRuntimeLease(root, profile.Launch.CommunityInstanceSlots);
         var manifests = new ClientManifestService(http);
@@ -116,7 +116,7 @@ internal static class MultiInstanceCoordinator
     internal static void ValidateManifest(ServerProfile profile, ClientManifestDocument manifest)
     {
         ValidateSlots(profile);
-        if (manifest.ProductId != "prinolor-2026" || manifest.Generation < profile.ClientManifest.MinimumGeneration)
+        if (manifest.ProductId != Coordinator.Product || manifest.Generation < profile.ClientManifest.MinimumGeneration)
         { throw new InvalidDataException("多开资源清单产品或世代不匹配。"); }
         var target = profile.Launch.Windows11;
         var auth002 = target.Auth002Resources;
@@ -149,7 +149,7 @@ internal static class MultiInstanceCoordinator
     private static void Require(ClientManifestDocument manifest, string path, string hash)
     {
         var file = manifest.Files.SingleOrDefault(f => f.RelativePath.Equals(path, StringComparison.OrdinalIgnoreCase));
-        if (hash.Length != 64 || !hash.All(Uri.IsHexDigit) || file is null || file.Policy != "Immutable" || !SameHash(file.Sha256, hash))
+        if (hash.Length != 64 || !hash.All(Uri.IsHexDigit) || file is null || file.Policy != ClientManifestPolicies.Immutable || !SameHash(file.Sha256, hash))
         { throw new InvalidDataException("签名多开清单缺少匹配的受保护文件：" + path); }
     }
 

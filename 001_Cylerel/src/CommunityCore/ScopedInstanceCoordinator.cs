@@ -98,7 +98,7 @@ public sealed class ScopedInstanceCoordinator {
         // reachable.
         await operations.CheckOnline(ct);
         CheckIdentity();
-        using var gate = await ClientLaunchGateLease.AcquireAsync(Path.Combine(root, ".synotec-runtime", "launch"),
+        using var gate = await ClientLaunchGateLease.AcquireAsync(Path.Combine(root, ClientManifestService.RuntimeDirectory, "launch"),
             TimeSpan.FromSeconds(150), ct);
         var slots = contract.Slots.Select(s => new CommunityInstanceSlot {
             SlotId = s.Id,
@@ -244,7 +244,7 @@ public sealed class ScopedInstanceCoordinator {
     // manifest delivers it as an immutable file.
     internal static void ValidateBaseResources(string root, ClientManifestDocument verifiedManifest) {
         var immutableFiles = verifiedManifest.Files
-            .Where(f => string.Equals(f.Policy, "Immutable", StringComparison.OrdinalIgnoreCase))
+            .Where(f => string.Equals(f.Policy, ClientManifestPolicies.Immutable, StringComparison.OrdinalIgnoreCase))
             .Select(f => f.RelativePath.Replace('\\', '/'))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         foreach (var file in PrinolorClientRootPolicy.RequiredDpkFiles.Append("lang/zh_tw.spk")) {

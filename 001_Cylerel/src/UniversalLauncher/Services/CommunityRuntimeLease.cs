@@ -18,7 +18,7 @@ public sealed class CommunityRuntimeLease : IDisposable
 
     public CommunityRuntimeLease(string root, IEnumerable<CommunityInstanceSlot> slots)
     {
-        _runtime = Path.Combine(Path.GetFullPath(root), ".synotec-runtime");
+        _runtime = Path.Combine(Path.GetFullPath(root), ClientManifestService.RuntimeDirectory);
         CheckPath(_runtime);
         Directory.CreateDirectory(_runtime);
         _writer = TryLock("writer.lock", FileShare.None);
