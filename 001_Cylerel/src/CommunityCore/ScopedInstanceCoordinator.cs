@@ -23,7 +23,7 @@ public sealed class ScopedInstanceCoordinator {
         var root = ValidateRoot(gameRoot);
         using var http = new HttpClient(CommunityTransport.CreateHandler()) { Timeout = TimeSpan.FromMinutes(30) };
         var patchService = new CommunityPatchProfileService(http);
-        var patchStore = new CommunityPatchProfileGenerationStore(root, selection.ProductId, null);
+        var patchStore = new CommunityPatchProfileGenerationStore(root, selection.ProductId);
         CommunityPatchProfileResult patch;
         try {
             patch = await patchService.TryApplyAsync(profile, selection, patchStore,
@@ -36,12 +36,12 @@ public sealed class ScopedInstanceCoordinator {
             // Any other fault is surfaced rather than swallowed silently.
             status?.Invoke("补丁配置检查异常，按社区自带的校验配置继续");
             patch = new CommunityPatchProfileResult(false, 0,
-                ex.GetType().Name, 0);
+                ex.GetType().Name);
         }
         if (patch.Applied) {
             patchStore.Write(patch.Generation);
             CommunityBuildGeneration.RequireAtLeast(
-                patch.MinimumCommunityGeneration, null);
+                patch.MinimumCommunityGeneration);
         }
         var contract = VerifiedCommunityLaunchProfile.FromVerifiedConfig(config, selection);
         var directory = new DynamicCatalogService(http);
@@ -50,7 +50,7 @@ public sealed class ScopedInstanceCoordinator {
             Mirrors = (patch.Mirrors ?? Array.Empty<CommunityPatchMirror>()).Select(mirror => new PatchMirrorEndpoint(
                 mirror.Host, mirror.Port, mirror.Address, mirror.PathPrefix)).ToArray()
         };
-        var generations = new ScopedManifestGenerationStore(root, selection.ProductId, null);
+        var generations = new ScopedManifestGenerationStore(root, selection.ProductId);
         var operations = new ScopedLaunchOperations(
             async token => RequireOnline(await directory.LoadScopedAsync(selection, token),
                 selection, allowMaintenance),
@@ -62,7 +62,7 @@ public sealed class ScopedInstanceCoordinator {
                 await PrinolorElevatedBridgeSession.PrepareAsync(
                     Path.Combine(root, slot.Directory, "Community.AuthBridge.exe"),
                     Path.Combine(root, slot.Directory),
-                    (Func<ProcessStartInfo, Process?>)Process.Start, token,
+                    Process.Start, token,
                     slot.Id, slot.Scope, slot.SharedDirectory)),
             WrapManifestProgress(verifyProgress, "校验"));
         return await RunVerifiedAsync(contract, root, communityId, issueTicket,
