@@ -12,11 +12,11 @@ internal sealed class ClientLaunchGateLease : IDisposable
     }
 
     public static async Task<ClientLaunchGateLease> AcquireAsync(
-        string executablePath,
+        string clientPath,
         TimeSpan timeout,
         CancellationToken cancellationToken)
     {
-        var normalized = Path.GetFullPath(executablePath).ToUpperInvariant();
+        var normalized = Path.GetFullPath(clientPath).ToUpperInvariant();
         var clientHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(normalized)));
         var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -54,7 +54,7 @@ namespace Cylerel.UniversalLauncher.Services
                 long length = 0;
                 var known = true;
                 try { if (File.Exists(path)) length = new FileInfo(path).Length; }
-                catch (Exception actionException) when (actionException is IOException || actionException is UnauthorizedAccessException) { known = false; }
+                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException) { known = false; }
                 logs.Add(new LogCursor(path, date, length - (length % 2), known));
             }
             return new PrinolorStartupFailureMonitor(logs);
@@ -66,10 +66,10 @@ namespace Cylerel.UniversalLauncher.Services
         {
             DateTimeOffset processStartedAt;
             try { processStartedAt = new DateTimeOffset(process.StartTime.ToUniversalTime()); }
-            catch (Exception actionException) when (actionException is InvalidOperationException || actionException is System.ComponentModel.Win32Exception)
+            catch (Exception exception) when (exception is InvalidOperationException || exception is System.ComponentModel.Win32Exception)
             { return null; }
             return await ObserveAsync(
-                () => NativeHasExited(process),
+                () => ReadNativeProcessState(process),
                 processStartedAt,
                 () => DateTimeOffset.UtcNow,
                 (delay, token) => System.Threading.Tasks.Task.Delay(delay, token),
@@ -100,8 +100,7 @@ namespace Cylerel.UniversalLauncher.Services
                             .ConfigureAwait(false);
                         ReadNewFailure(processStartedAt, now());
                     }
-                    var lateFailure = _firstFailure;
-                    return lateFailure ?? ClassifyUnmarkedExit(now() - processStartedAt, state.ExitCode);
+                    return _firstFailure ?? ClassifyUnmarkedExit(now() - processStartedAt, state.ExitCode);
                 }
                 if (_firstFailure is not null) return _firstFailure;
                 await delay(TimeSpan.FromMilliseconds(200), cancellationToken).ConfigureAwait(false);
@@ -169,7 +168,7 @@ namespace Cylerel.UniversalLauncher.Services
                     log.Tail = scan.Length <= 1024 ? scan : scan[^1024..];
                     if (_firstFailure is not null) return _firstFailure;
                 }
-                catch (Exception actionException) when (actionException is IOException || actionException is UnauthorizedAccessException || actionException is RegexMatchTimeoutException)
+                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is RegexMatchTimeoutException)
                 { }
             }
             return null;
@@ -188,7 +187,7 @@ namespace Cylerel.UniversalLauncher.Services
 
         internal readonly record struct NativeProcessState(bool HasExited, int? ExitCode);
 
-        private static NativeProcessState NativeHasExited(System.Diagnostics.Process process)
+        private static NativeProcessState ReadNativeProcessState(System.Diagnostics.Process process)
         {
             try
             {
@@ -196,7 +195,7 @@ namespace Cylerel.UniversalLauncher.Services
                     ? new NativeProcessState(true, process.ExitCode)
                     : new NativeProcessState(false, null);
             }
-            catch (Exception actionException) when (actionException is InvalidOperationException || actionException is System.ComponentModel.Win32Exception)
+            catch (Exception exception) when (exception is InvalidOperationException || exception is System.ComponentModel.Win32Exception)
             { return new NativeProcessState(true, null); }
         }
 
