@@ -142,8 +142,7 @@ public sealed class ScopedInstanceCoordinator {
             if (contract.Slots.All(s => s.SharedDirectory)) {
                 if (!contract.Selection.GameId.EndsWith("-cylerel", StringComparison.Ordinal))
                     throw new InvalidDataException("共享目录迁移产品标识无效。");
-                var gameId = contract.Selection.GameId;
-                var productName = gameId[..^"-cylerel".Length];
+                var productName = contract.Selection.GameId[..^"-cylerel".Length];
                 if (contract.Slots.Any(s => s.Directory != "game/release_" + productName + "_shared"))
                     throw new InvalidDataException("共享启动目录与产品不匹配。");
                 if (SharedDirectoryMigration.Needed(root, productName)) {
